@@ -103,17 +103,17 @@ namespace BB_mSearch
         static string GetTxtValue(TXTRecord record, string key)
         {
             string value = record.Strings.FirstOrDefault(s => s.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase));
-            // Only the text between the first and second '=' is returned, so "version=a=b" yields
-            // "a". A missing key gives "N/A".
-            return value?.Contains("=") == true ? value.Split('=')[1] : "N/A";
+            // The value is all that follows the first '=' (RFC 6763, 6.4), so "version=a=b" yields
+            // "a=b". A missing key gives "N/A".
+            return value?.Contains("=") == true ? value.Split('=', 2)[1] : "N/A";
         }
 
         static void DrawUI(long elapsedMs)
         {
-            // Rows 0-1 hold the start-up message; redrawing from row 2 overwrites the previous
+            // Rows 0-4 hold the start-up messages; redrawing from row 5 overwrites the previous
             // frame in place instead of scrolling. Old rows are never cleared, so a shorter frame
             // leaves stale text below it.
-            Console.SetCursorPosition(0, 2);
+            Console.SetCursorPosition(0, 5);
             Console.WriteLine($" Temps écoulé : {(elapsedMs / 1000.0):F1}s / 3.0s");
             Console.WriteLine($" Appareils trouvés : {devices.Count}");
             Console.WriteLine(new string('-', 40));
