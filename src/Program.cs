@@ -32,12 +32,12 @@ namespace BB_mSearch
         {
             Console.Title = "LORNEREX mSearch - Scan Express";
 
-            using (var s = new MulticastService())
-            using (var sd = new ServiceDiscovery(s))
+            using (var mdns = new MulticastService())
+            using (var sd = new ServiceDiscovery(mdns))
             {
                 sd.ServiceInstanceDiscovered += (sender, e) => UpdateDeviceList(e);
 
-                s.Start();
+                mdns.Start();
 
                 Console.WriteLine(" Lancement du scan réseau (durée : 3 secondes)...");
 
@@ -60,7 +60,7 @@ namespace BB_mSearch
                 sw.Stop();
                 // Stopping the service ends discovery before the report, so the dictionary no
                 // longer changes while it is listed.
-                s.Stop();
+                mdns.Stop();
                 RenderFinalResult();
             }
         }
